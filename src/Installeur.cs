@@ -527,10 +527,10 @@ namespace Zaldadex.Installeur
 
             // 3) le .exe en cours d'exécution ne peut pas se supprimer lui-même : il s'efface tout seul,
             //    quelques secondes plus tard, après avoir quitté le processus
-            bool differe = false;
             // When the running exe is the uninstaller, it is not tried here; the attempt is left
             // to the delayed cmd step.
-            if (File.Exists(desinstalleur) && !string.Equals(CheminExe, desinstalleur, StringComparison.OrdinalIgnoreCase))
+            bool differe = string.Equals(CheminExe, desinstalleur, StringComparison.OrdinalIgnoreCase);
+            if (File.Exists(desinstalleur) && !differe)
                 try { File.SetAttributes(desinstalleur, FileAttributes.Normal); File.Delete(desinstalleur); retires++; }
                 catch (Exception) { differe = true; }
 

@@ -88,8 +88,9 @@ namespace Zaldadex.Installeur
                     // passed.
                     if (a.ToLowerInvariant().StartsWith("/dossier=")) aDossier = true;
                     // Arguments containing spaces are quoted again, since the original quoting is
-                    // lost once the command line is parsed into args.
-                    sb.Add(a.Contains(" ") ? "\"" + a.Trim('"') + "\"" : a);
+                    // lost once the command line is parsed into args; trailing backslashes are
+                    // doubled so that they do not escape the closing quote.
+                    sb.Add(a.Contains(" ") ? "\"" + System.Text.RegularExpressions.Regex.Replace(a.Trim('"'), @"\\+$", "$0$0") + "\"" : a);
                 }
                 if (!aDossier) sb.Add("\"/dossier=" + o.Dossier + "\"");
                 // /desinstaller is added whenever it was not passed literally, for example when it
