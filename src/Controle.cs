@@ -82,13 +82,13 @@ namespace Zaldadex.Installeur
             code = -1;
             try
             {
-                var p = new ProcessStartInfo(exe, arguments)
+                var infos = new ProcessStartInfo(exe, arguments)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = true
                 };
-                using (Process pr = Process.Start(p))
+                using (Process pr = Process.Start(infos))
                 {
                     var flux = pr.StandardOutput.ReadToEndAsync();
                     // Reading standard output asynchronously before the timed wait keeps a child

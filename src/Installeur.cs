@@ -86,10 +86,10 @@ namespace Zaldadex.Installeur
                     // "taille" key throws KeyNotFoundException, not Refus.
                     m.Fichiers.Add(new Fichier { Chemin = Texte(f, "chemin"), Taille = Convert.ToInt64(f["taille"]), Sha256 = Texte(f, "sha256").ToLowerInvariant() });
                 }
-            object reqV;
+            object requis;
             if (d.TryGetValue("dependances_python", out v) && v is Dictionary<string, object>
-                && ((Dictionary<string, object>)v).TryGetValue("requis", out reqV) && reqV is Dictionary<string, object>)
-                foreach (string module in ((Dictionary<string, object>)reqV).Keys)
+                && ((Dictionary<string, object>)v).TryGetValue("requis", out requis) && requis is Dictionary<string, object>)
+                foreach (string module in ((Dictionary<string, object>)requis).Keys)
                     if (!module.StartsWith("?")) m.ModulesRequis.Add(module);
             // The product check runs after parsing, so a package for another product is refused
             // even when its file list is valid. A missing "produit" key gives "" through Texte and
@@ -271,11 +271,11 @@ namespace Zaldadex.Installeur
             // after GetFullPath.
             if (string.IsNullOrEmpty(chemin) || chemin.Contains("..") || chemin.Contains(":") || chemin.StartsWith("/") || chemin.StartsWith("\\"))
                 throw new Refus("Chemin refusé dans le manifeste : " + chemin);
-            string ab = Path.GetFullPath(Path.Combine(dossier, chemin.Replace('/', '\\')));
+            string absolu = Path.GetFullPath(Path.Combine(dossier, chemin.Replace('/', '\\')));
             // Sous needs the trailing backslash so that "C:\App2\x" is not taken as being under
             // "C:\App".
-            if (!Sous(ab, dossier)) throw new Refus("Chemin refusé dans le manifeste : " + chemin);
-            return ab;
+            if (!Sous(absolu, dossier)) throw new Refus("Chemin refusé dans le manifeste : " + chemin);
+            return absolu;
         }
 
         public static List<Process> ZaldadexOuverts(string dossier)
@@ -519,8 +519,8 @@ namespace Zaldadex.Installeur
 
             // 2) les .pyc écrits à l'exécution dans les dossiers __pycache__ — inutiles une fois le code retiré
             if (Directory.Exists(dossier))
-                foreach (string own in Directory.GetDirectories(dossier, "__pycache__", SearchOption.AllDirectories))
-                    foreach (string pyc in Directory.GetFiles(own, "*.pyc"))
+                foreach (string cache in Directory.GetDirectories(dossier, "__pycache__", SearchOption.AllDirectories))
+                    foreach (string pyc in Directory.GetFiles(cache, "*.pyc"))
                     {
                         try { File.Delete(pyc); retires++; } catch (Exception) { }
                     }

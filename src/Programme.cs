@@ -58,9 +58,9 @@ namespace Zaldadex.Installeur
             else
             {
                 var app = new Application();
-                var fe = new Fenetre(opt);
-                app.Run(fe);
-                code = fe.Code;
+                var fenetre = new Fenetre(opt);
+                app.Run(fenetre);
+                code = fenetre.Code;
             }
 
             EcrireJournal(opt);
@@ -79,7 +79,7 @@ namespace Zaldadex.Installeur
                     "Zaldadex_desinstallation_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
                 File.Copy(Moteur.CheminExe, copie, true);
 
-                var sb = new System.Collections.Generic.List<string>();
+                var arguments = new System.Collections.Generic.List<string>();
                 bool aDossier = false;
                 foreach (string a in args)
                 {
@@ -90,18 +90,18 @@ namespace Zaldadex.Installeur
                     // Arguments containing spaces are quoted again, since the original quoting is
                     // lost once the command line is parsed into args; trailing backslashes are
                     // doubled so that they do not escape the closing quote.
-                    sb.Add(a.Contains(" ") ? "\"" + System.Text.RegularExpressions.Regex.Replace(a.Trim('"'), @"\\+$", "$0$0") + "\"" : a);
+                    arguments.Add(a.Contains(" ") ? "\"" + System.Text.RegularExpressions.Regex.Replace(a.Trim('"'), @"\\+$", "$0$0") + "\"" : a);
                 }
-                if (!aDossier) sb.Add("\"/dossier=" + o.Dossier + "\"");
+                if (!aDossier) arguments.Add("\"/dossier=" + o.Dossier + "\"");
                 // /desinstaller is added whenever it was not passed literally, for example when it
                 // was inferred from the file name.
                 if (!o.Desinstaller
                     || Array.IndexOf(args, "/desinstaller") < 0)
-                    sb.Add("/desinstaller");
-                sb.Add("/depuis-temp");
+                    arguments.Add("/desinstaller");
+                arguments.Add("/depuis-temp");
 
                 var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                    copie, string.Join(" ", sb.ToArray()))
+                    copie, string.Join(" ", arguments.ToArray()))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetTempPath()
