@@ -60,15 +60,14 @@ namespace Zaldadex.Installeur
             // skipped instead of stopping the scan.
             foreach (string dossier in chemin.Split(';'))
             {
-                string d = dossier;
-                if (string.IsNullOrWhiteSpace(d)) continue;
+                if (string.IsNullOrWhiteSpace(dossier)) continue;
                 foreach (string nom in noms)
                 {
                     string candidat = null;
                     try
                     {
                         string essai = Path.Combine(Environment.ExpandEnvironmentVariables(
-                            d.Trim().Trim('"')), nom);
+                            dossier.Trim().Trim('"')), nom);
                         if (File.Exists(essai)) candidat = essai;
                     }
                     catch (Exception) { candidat = null; }

@@ -543,7 +543,6 @@ namespace Zaldadex.Installeur
             Noter("retires=" + retires + " echecs=" + bloques + " fichiers_inconnus_laisses=" + restes + " dossier_supprime=" + !Directory.Exists(dossier));
 
             // 4) raccourcis et registre : seulement s'ils visent CE dossier-là
-            bool meme = MemeDossier(DossierInscrit, dossier);
             if (!o.SansRaccourcis)
                 foreach (string lnk in new[] { RaccourciBureau, RaccourciMenu })
                     if (File.Exists(lnk))
@@ -554,7 +553,7 @@ namespace Zaldadex.Installeur
                         if (cible != null && Sous(cible, dossier))
                             try { File.Delete(lnk); Noter("raccourci_retire=" + lnk); } catch (Exception) { }
                     }
-            if (!o.SansRegistre && meme) { Registry.CurrentUser.DeleteSubKeyTree(CleDesinstallation, false); Noter("registre=retire"); }
+            if (!o.SansRegistre && MemeDossier(DossierInscrit, dossier)) { Registry.CurrentUser.DeleteSubKeyTree(CleDesinstallation, false); Noter("registre=retire"); }
 
             // 5) les données d'utilisation : gardées par défaut, supprimées seulement si demandé
             if (o.SupprimerDonnees) SupprimerDonnees();

@@ -28,7 +28,7 @@ namespace Zaldadex.Installeur
             // When the running file is named Desinstaller.exe, it is treated as an uninstall
             // request for its own folder, unless it is already the temporary copy.
             bool copieDansDossier = string.Equals(
-                Path.GetFileName(Moteur.CheminExe), "Desinstaller.exe",
+                Path.GetFileName(Moteur.CheminExe), Moteur.NomDesinstalleur,
                 StringComparison.OrdinalIgnoreCase);
             if (copieDansDossier && !opt.DepuisTemp)
             {
