@@ -60,8 +60,8 @@ namespace Zaldadex.Installeur
             Ajouter(Texte("Dossier d'installation :"));
             dossier.TextChanged += delegate
             {
-                Manifeste a = Moteur.ManifesteInstalle(dossier.Text);
-                ancienne.Text = a == null ? "" : "Ce dossier contient déjà Zaldadex " + a.Version + " : il sera mis à jour.";
+                Manifeste installe = Moteur.ManifesteInstalle(dossier.Text);
+                ancienne.Text = installe == null ? "" : "Ce dossier contient déjà Zaldadex " + installe.Version + " : il sera mis à jour.";
             };
             dossier.Text = o.Dossier ?? Moteur.DossierInscrit ?? Moteur.DossierParDefaut;
             Ajouter(dossier); Ajouter(ancienne);

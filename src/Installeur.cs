@@ -155,9 +155,9 @@ namespace Zaldadex.Installeur
             }
             // For a package on disk, manifest paths use "/" and are converted to Windows
             // separators before lookup.
-            string a = Path.Combine(dossier, chemin.Replace('/', '\\'));
-            if (!File.Exists(a)) throw new Refus("Fichier absent du paquet : " + chemin);
-            return File.OpenRead(a);
+            string fichier = Path.Combine(dossier, chemin.Replace('/', '\\'));
+            if (!File.Exists(fichier)) throw new Refus("Fichier absent du paquet : " + chemin);
+            return File.OpenRead(fichier);
         }
 
         public void Dispose() { if (zip != null) zip.Dispose(); }
